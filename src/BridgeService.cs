@@ -210,7 +210,7 @@ public sealed class BridgeService : BackgroundService
 
         // Club "PT" selects putter mode; any other club is Normal. Only "LH" counts as
         // left-handed.
-        var newMode = player.Club == "PT" ? ArmMode.Putter : ArmMode.Normal;
+        var newMode = player.Club == "PT" ? ArmMode.Putting : ArmMode.Normal;
         var newHand = player.Handed == "LH" ? Handedness.Left : Handedness.Right;
         var modeChanged = newMode != _armMode;
         var handChanged = newHand != _handedness;
