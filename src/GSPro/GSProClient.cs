@@ -114,7 +114,8 @@ public sealed class GSProClient
     {
         var reader = new Utf8JsonReader(data, isFinalBlock: false, new JsonReaderState(new JsonReaderOptions { AllowMultipleValues = true }));
         var consumed = 0;
-        while (JsonDocument.TryParseValue(ref reader, out var document))
+        // Read steps onto the next object's first token; TryParseValue is false while it is incomplete.
+        while (reader.Read() && JsonDocument.TryParseValue(ref reader, out var document))
         {
             consumed = (int)reader.BytesConsumed;
             using (document)

@@ -33,7 +33,7 @@ public sealed class GSProClientTests
 
         // An acknowledgement and the player information arrive in one read.
         await simulator.SendAsync("""{"Code":200}{"Code":201,"Player":{"Handed":"LH","Club":"PT"}}""");
-        Assert.Equal(new GSProPlayer { Handed = "LH", Club = "PT" }, await player.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(new GSProPlayer { Handed = "LH", Club = "PT" }, await player.Task.WaitAsync(TimeSpan.FromSeconds(3)));
 
         stop.Cancel();
         await run;

@@ -27,11 +27,12 @@ public sealed class ProgramTests
         Assert.InRange(Ball(shot).GetProperty("Speed").GetDouble(), 52 * 2.2369, 60 * 2.2370);
         Assert.True(shot.GetProperty("ShotDataOptions").GetProperty("ContainsClubData").GetBoolean());
         Assert.True(shot.TryGetProperty("ClubData", out _));
-        Assert.Contains(BridgeProcess.JournalSince(journal), line => line.Contains("\"result\":\"sent\""));
 
         await simulator.SendAsync("""{"Code":201,"Message":"GSPro Player Information","Player":{"Handed":"RH","Club":"PT"}}""");
         var putt = await simulator.WaitForAsync(m => IsShot(m) && Ball(m).GetProperty("VLA").GetDouble() == 0.5, 60);
         Assert.False(putt.TryGetProperty("ClubData", out _));
+        // The shot is journaled after it is sent; by the putt, the full shot's line is there.
+        Assert.Contains(BridgeProcess.JournalSince(journal), line => line.Contains("\"result\":\"sent\""));
         bridge.Stop();
         Assert.Contains("Links Bridge stopped", bridge.Stdout);
     }
@@ -59,14 +60,14 @@ public sealed class ProgramTests
         Assert.Equal(45 * 60, Ball(shots[0]).GetProperty("TotalSpin").GetDouble(), 6);
         Assert.Equal(46 * 2.2369362920544, shots[0].GetProperty("ClubData").GetProperty("Speed").GetDouble(), 4);
 
+        bridge.Stop();
+        Assert.Contains("Links Bridge stopped", bridge.Stdout);
+        Assert.Single(bridge.Stderr.Split('\n'), line => line == "pdsdll: deinit");
+
         var lines = BridgeProcess.JournalSince(journal).Select(line => JsonDocument.Parse(line).RootElement).ToList();
         Assert.Equal(["rejected: low velocity", "sent", "sent"], lines.Select(l => l.GetProperty("result").GetString()));
         Assert.False(lines[1].TryGetProperty("radarClubSpeedMps", out _));
         Assert.InRange(lines[2].GetProperty("radarClubSpeedMps").GetDouble(), 37, 43);
-
-        bridge.Stop();
-        Assert.Contains("Links Bridge stopped", bridge.Stdout);
-        Assert.Single(bridge.Stderr.Split('\n'), line => line == "pdsdll: deinit");
     }
 
     [Fact]
