@@ -43,11 +43,19 @@ public sealed class BridgeService : BackgroundService
         _logger.LogInformation("Links Bridge starting (launch monitor: {Monitor})", _monitor.Name);
 
         // Blocks startup until the monitor initializes, retrying every 10 s; cancellation during
-        // the wait ends the service.
+        // the wait ends the service, after releasing what the failed attempts set up.
         while (!_monitor.Initialize())
         {
             _logger.LogError("Launch monitor unavailable — retrying in 10s");
-            await Task.Delay(TimeSpan.FromSeconds(10), ct);
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(10), ct);
+            }
+            catch (OperationCanceledException)
+            {
+                _monitor.Dispose();
+                throw;
+            }
         }
 
         // Handlers only set flags; the loop below acts on them, so monitor calls stay on this one
@@ -75,11 +83,13 @@ public sealed class BridgeService : BackgroundService
                 await ApplyLicenseTransitionsAsync();
 
                 // Set on each reconnect or license restore; cleared before the awaits so a new
-                // request raised meanwhile is kept.
+                // request raised meanwhile is kept. The status reports no ball, so the tee state is
+                // reset to match and a ball resting on the tee is reported again.
                 if (_pendingArm)
                 {
                     _pendingArm = false;
                     await _client.SendStatusAsync(_license.CanArm, false);
+                    _lastBallDetected = false;
                     if (_license.CanArm) await ArmAsync(ct);
                 }
 

@@ -62,6 +62,7 @@ public sealed class PdsLaunchMonitor : ILaunchMonitor
             _logger.LogError("pdsdll_init failed — is 3Trak correctly installed at {Path}?", _options.TrakPath);
             return false;
          }
+         _initialized = true;
 
          if (!WaitForConnection())
          {
@@ -98,7 +99,6 @@ public sealed class PdsLaunchMonitor : ILaunchMonitor
             return false;
          }
 
-         _initialized = true;
          return true;
       }
       catch (DllNotFoundException ex)
@@ -276,8 +276,8 @@ public sealed class PdsLaunchMonitor : ILaunchMonitor
 
    public void Dispose()
    {
-      // Nothing native was set up unless Initialize fully succeeded, so shutdown calls are
-      // skipped.
+      // Nothing native is set up until pdsdll_init succeeds, so before that shutdown calls are
+      // skipped; after it they run even when Initialize failed later.
       if (!_initialized)
       {
          return;
