@@ -57,7 +57,7 @@ public sealed class PdsLaunchMonitor : ILaunchMonitor
             System.Threading.Thread.Sleep(TimeSpan.FromSeconds(_options.BallDataStartupDelaySeconds));
          }
 
-         if (PdsNative.pdsdll_init(null) != 1)
+         if (PdsNative.pdsdll_init(null) != PdsNative.True)
          {
             _logger.LogError("pdsdll_init failed — is 3Trak correctly installed at {Path}?", _options.TrakPath);
             return false;
@@ -71,8 +71,8 @@ public sealed class PdsLaunchMonitor : ILaunchMonitor
          }
 
          PdsNative.pdsdll_setgameversion(_options.GameVersion);
-         PdsNative.pdsdll_setsystemconfig(22, 1);
-         PdsNative.pdsdll_arm(4);
+         PdsNative.pdsdll_setsystemconfig(PdsNative.SysConfigRearmOnError, PdsNative.True);
+         PdsNative.pdsdll_arm(PdsNative.ModeConfig);
 
          var cameraCount = PdsNative.pdsdll_getcameracount();
          // A count below one ends initialization before the per-camera status loop runs.
@@ -86,7 +86,7 @@ public sealed class PdsLaunchMonitor : ILaunchMonitor
          for (var id = 0; id < cameraCount; id++)
          {
             // A status of -1 marks a camera in error; any other value counts as live.
-            if (PdsNative.pdsdll_getcamerastatus(id) != -1)
+            if (PdsNative.pdsdll_getcamerastatus(id) != PdsNative.Error)
             {
                liveCameras++;
             }
@@ -149,7 +149,7 @@ public sealed class PdsLaunchMonitor : ILaunchMonitor
       var deadline = DateTime.UtcNow.AddSeconds(_options.BallDataConnectTimeoutSeconds);
       while (DateTime.UtcNow < deadline)
       {
-         if (PdsNative.pdsdll_connected() == 1)
+         if (PdsNative.pdsdll_connected() == PdsNative.True)
          {
             _logger.LogInformation("Connected to balldata.exe");
             return true;
@@ -162,7 +162,7 @@ public sealed class PdsLaunchMonitor : ILaunchMonitor
    public void Arm(ArmMode mode)
    {
       // Putting mode maps to 1 and every other mode to 0.
-      PdsNative.pdsdll_arm(mode == ArmMode.Putting ? 1 : 0);
+      PdsNative.pdsdll_arm(mode == ArmMode.Putting ? PdsNative.ModePutting : PdsNative.ModeNormal);
       _logger.LogInformation("Armed ({Mode})", mode);
    }
 
@@ -174,7 +174,7 @@ public sealed class PdsLaunchMonitor : ILaunchMonitor
 
    public void SetHandedness(Handedness handedness)
    {
-      PdsNative.pdsdll_sethandedness(handedness == Handedness.Right ? 1 : 0);
+      PdsNative.pdsdll_sethandedness(handedness == Handedness.Right ? PdsNative.RightHanded : PdsNative.LeftHanded);
       _logger.LogInformation("Handedness set to {Handedness}", handedness);
    }
 
@@ -182,14 +182,14 @@ public sealed class PdsLaunchMonitor : ILaunchMonitor
    {
       var status = PdsNative.pdsdll_getteeposition(out _, out _, out _);
       // Tee-position statuses 1 and 3 count as a ball present; every other status counts as none.
-      return status == 1 || status == 3;
+      return status == PdsNative.TeeFound || status == PdsNative.TeeFoundMultiball;
    }
 
    public LaunchMonitorShot? PollShot()
    {
       var ready = PdsNative.pdsdll_shot(out var vla, out var hla, out var velocity, out var totalSpinRps, _spinAxis, _shotPath, out var shotIdx, out var confidence, out var camConfidence, out var cameraCount);
       // Any result other than 1 means no new shot, and the out values are ignored.
-      if (ready != 1)
+      if (ready != PdsNative.True)
       {
          return null;
       }
