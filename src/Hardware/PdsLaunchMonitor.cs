@@ -187,7 +187,7 @@ public sealed class PdsLaunchMonitor : ILaunchMonitor
 
    public LaunchMonitorShot? PollShot()
    {
-      var ready = PdsNative.pdsdll_shot(out var vla, out var hla, out var velocity, out var totalSpinRps, _spinAxis, _shotPath, out var shotIdx, out var confidence, out var camConfidence, out var cameraCount);
+      var ready = PdsNative.pdsdll_shot(out var vla, out var hla, out var velocity, out var totalSpinRps, _spinAxis, _shotPath, out var shotIdx, out var spinConfidence, out var trajectoryConfidence, out var cameraCount);
       // Any result other than 1 means no new shot, and the out values are ignored.
       if (ready != PdsNative.True)
       {
@@ -214,8 +214,8 @@ public sealed class PdsLaunchMonitor : ILaunchMonitor
          SpinRifle = _spinAxis[0],
          SpinSide = _spinAxis[1],
          SpinBack = _spinAxis[2],
-         SpinConfidence = confidence,
-         TrajectoryConfidence = camConfidence,
+         SpinConfidence = spinConfidence,
+         TrajectoryConfidence = trajectoryConfidence,
          ShotIndex = shotIdx,
          CameraCount = cameraCount,
          ClubData = TryGetClubData()
