@@ -235,8 +235,7 @@ public sealed class BridgeService : BackgroundService
         if (!modeChanged && !compactRefreshNeeded || !_license.CanArm) return;
 
         _logger.LogInformation(
-            "Player update: mode {OldChanged}→{NewMode}, hand →{NewHand}" +
-            "{Compact}",
+            "Player update: mode {OldChanged}→{NewMode}, hand →{NewHand}{Compact}",
             modeChanged ? "changed" : "same", newMode,
             newHand, compactRefreshNeeded
                 ? " (compact: re-selecting LM side)"
